@@ -15,7 +15,7 @@ namespace IP_CAM_TUNNING
     {
         private const int SETNET_PORT_NUMBER = 60123;
 
-        private readonly string settingsFile = Path.Combine(Application.StartupPath, "settings.txt");
+        private readonly string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.txt");
 
         private ComboBox comboLocalIP;
 
