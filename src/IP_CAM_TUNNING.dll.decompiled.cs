@@ -180,9 +180,10 @@ namespace IP_CAM_TUNNING
 
         public static bool readFileToStringList(string filename, List<string> list)
         {
+            StreamReader streamReader = null;
             try
             {
-                StreamReader streamReader = new StreamReader(filename);
+                streamReader = new StreamReader(filename);
                 string item;
                 while ((item = streamReader.ReadLine()) != null)
                 {
@@ -197,6 +198,8 @@ namespace IP_CAM_TUNNING
             }
             catch (Exception ex)
             {
+                if (streamReader != null)
+                    streamReader.Close();
                 Console.WriteLine("Can't read file({0}) : {1}", filename, ex.Message);
                 File.Delete(filename);
                 return false;
@@ -222,6 +225,7 @@ namespace IP_CAM_TUNNING
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                return false;
             }
 
             return true;
@@ -308,7 +312,14 @@ namespace IP_CAM_TUNNING
                     receiveCallback(arg, remoteEP.Address.ToString(), remoteEP.Port);
                     Console.WriteLine("Receive from {0}", remoteEP);
                 }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Receive error: " + ex.Message);
+            }
 
+            try
+            {
                 StartListening();
             }
             catch
@@ -445,6 +456,7 @@ namespace IP_CAM_TUNNING
                 catch
                 {
                     asyncWaitHandle.Close();
+                    throw;
                 }
             }
             catch (SocketException ex)
@@ -476,7 +488,7 @@ namespace IP_CAM_TUNNING
         public void StartListening()
         {
             callback = OnRead;
-            stream.BeginRead(buffer, 0, 32, callback, null);
+            stream.BeginRead(buffer, 0, buffer.Length, callback, null);
         }
 
         public void SendMessage(byte[] buffer)
@@ -503,14 +515,23 @@ namespace IP_CAM_TUNNING
             try
             {
                 num = stream.EndRead(result);
+                if (num == 0)
+                {
+                    Stop();
+                    return;
+                }
+
+                byte[] data = new byte[num];
+                Array.Copy(buffer, data, num);
                 if (receiveCallback != null)
-                    receiveCallback(buffer);
+                    receiveCallback(data);
+                if (tcperStarted)
+                    StartListening();
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("recv error.\n(" + ex.Message + ")");
                 Stop();
-                throw new SocketException(ex.ErrorCode);
             }
         }
     }
@@ -593,14 +614,16 @@ namespace IP_CAM_TUNNING
                 if (isAuth)
                     webRequest.Headers.Add(HttpRequestHeader.Authorization, "Basic " + Utillity.Base64Encoding("admin:PASSWORD", Encoding.UTF8));
                 webRequest.Timeout = 2000;
-                WebResponse response = webRequest.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                responseStream.ReadTimeout = 2000;
-                byte[] array = new byte[response.ContentLength];
-                responseStream.Read(array, 0, array.Length);
-                responseData.Append(Encoding.UTF8.GetString(array));
-                responseStream.Close();
-                return true;
+                using (WebResponse response = webRequest.GetResponse())
+                {
+                    Stream responseStream = response.GetResponseStream();
+                    responseStream.ReadTimeout = 2000;
+                    MemoryStream memoryStream = new MemoryStream();
+                    responseStream.CopyTo(memoryStream);
+                    responseData.Append(Encoding.UTF8.GetString(memoryStream.ToArray()));
+                    responseStream.Close();
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -617,12 +640,16 @@ namespace IP_CAM_TUNNING
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(requestUriString);
                 httpWebRequest.Timeout = 2000;
                 httpWebRequest.ReadWriteTimeout = 2000;
-                WebResponse response = httpWebRequest.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                responseStream.ReadTimeout = 2000;
-                Image result = Image.FromStream(responseStream);
-                responseStream.Close();
-                return result;
+                using (WebResponse response = httpWebRequest.GetResponse())
+                {
+                    Stream responseStream = response.GetResponseStream();
+                    responseStream.ReadTimeout = 2000;
+                    MemoryStream memoryStream = new MemoryStream();
+                    responseStream.CopyTo(memoryStream);
+                    Image result = Image.FromStream(memoryStream);
+                    responseStream.Close();
+                    return result;
+                }
             }
             catch (Exception ex)
             {
@@ -646,9 +673,9 @@ namespace IP_CAM_TUNNING
                 string[] array = Regex.Split(stringBuilder.ToString(), "<br>");
                 foreach (string text in array)
                 {
-                    if (text.Length != 0)
+                    if (text.Contains("="))
                     {
-                        string[] array2 = Regex.Split(text, "=");
+                        string[] array2 = text.Split(new char[] { '=' }, 2);
                         iniDictionary[array2[0]] = array2[1];
                     }
                 }
@@ -677,9 +704,9 @@ namespace IP_CAM_TUNNING
                 string[] array = Regex.Split(stringBuilder.ToString(), "\r\n");
                 foreach (string text in array)
                 {
-                    if (text.Length != 0)
+                    if (text.Contains("="))
                     {
-                        string[] array2 = Regex.Split(text, "=");
+                        string[] array2 = text.Split(new char[] { '=' }, 2);
                         iniDictionary[array2[0]] = array2[1];
                     }
                 }
@@ -702,7 +729,7 @@ namespace IP_CAM_TUNNING
                 return false;
             }
 
-            if (dictionary["biosversion"].Length > 6)
+            if (dictionary.ContainsKey("biosversion") && dictionary["biosversion"].Length > 6)
             {
                 versions[0] = dictionary["biosversion"].Substring(7);
             }
@@ -711,7 +738,7 @@ namespace IP_CAM_TUNNING
                 versions[0] = "unknown";
             }
 
-            if (dictionary["kernelversion"].Length > 13)
+            if (dictionary.ContainsKey("kernelversion") && dictionary["kernelversion"].Length > 13)
             {
                 versions[1] = dictionary["kernelversion"].Substring(14);
             }
@@ -720,7 +747,7 @@ namespace IP_CAM_TUNNING
                 versions[1] = "unknown";
             }
 
-            if (dictionary["softwareversion"].Length > 26)
+            if (dictionary.ContainsKey("softwareversion") && dictionary["softwareversion"].Length > 26)
             {
                 versions[2] = Regex.Split(dictionary["softwareversion"].Substring(27), " ")[0];
             }
@@ -799,8 +826,11 @@ namespace IP_CAM_TUNNING
             {
                 string s = $"Can't load JPEG image, retry count {refreshRetryCount}";
                 Rectangle layoutRectangle = new Rectangle(20, pictureBox.Height - 40, pictureBox.Width - 50, 20);
-                e.Graphics.DrawString(s, new Font("Arial", 12f, FontStyle.Bold, GraphicsUnit.Point), Brushes.White, layoutRectangle);
+                using (Font font = new Font("Arial", 12f, FontStyle.Bold, GraphicsUnit.Point))
+                    e.Graphics.DrawString(s, font, Brushes.White, layoutRectangle);
             }
+
+            pen.Dispose();
         }
 
         protected override void Dispose(bool disposing)
