@@ -41,20 +41,20 @@ namespace IP_CAM_TUNNING
         {
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
             string name = args.Name.Substring(0, args.Name.IndexOf(',')) + ".dll";
-            var enumerable = from s in executingAssembly.GetManifestResourceNames()
-                             where s.EndsWith(name)
-                             select s;
-            if (enumerable.Count() > 0)
+            var resourceNames = from s in executingAssembly.GetManifestResourceNames()
+                                where s.EndsWith(name)
+                                select s;
+            if (resourceNames.Count() > 0)
             {
-                string name2 = enumerable.First();
-                using (Stream stream = executingAssembly.GetManifestResourceStream(name2))
+                string resourceName = resourceNames.First();
+                using (Stream stream = executingAssembly.GetManifestResourceStream(resourceName))
                 {
                     if (stream != null)
                     {
-                        byte[] array = new byte[stream.Length];
-                        stream.Read(array, 0, array.Length);
-                        Console.WriteLine("Dll file load : " + name2);
-                        return Assembly.Load(array);
+                        byte[] assemblyBytes = new byte[stream.Length];
+                        stream.Read(assemblyBytes, 0, assemblyBytes.Length);
+                        Console.WriteLine("Dll file load : " + resourceName);
+                        return Assembly.Load(assemblyBytes);
                     }
                 }
             }
@@ -105,8 +105,8 @@ namespace IP_CAM_TUNNING.Properties
         {
             get
             {
-                object @object = ResourceManager.GetObject("AxInterop_GFFX2Lib", resourceCulture);
-                return (byte[])@object;
+                object obj = ResourceManager.GetObject("AxInterop_GFFX2Lib", resourceCulture);
+                return (byte[])obj;
             }
         }
 
@@ -114,8 +114,8 @@ namespace IP_CAM_TUNNING.Properties
         {
             get
             {
-                object @object = ResourceManager.GetObject("Interop_GFFX2Lib", resourceCulture);
-                return (byte[])@object;
+                object obj = ResourceManager.GetObject("Interop_GFFX2Lib", resourceCulture);
+                return (byte[])obj;
             }
         }
 
@@ -154,11 +154,11 @@ namespace IP_CAM_TUNNING
 
         public static bool IsIpV4AddressValid(string address)
         {
-            uint num;
+            uint addressBits;
             try
             {
-                IPAddress iPAddress = IPAddress.Parse(address);
-                num = BitConverter.ToUInt32(iPAddress.GetAddressBytes(), 0);
+                IPAddress ipAddress = IPAddress.Parse(address);
+                addressBits = BitConverter.ToUInt32(ipAddress.GetAddressBytes(), 0);
             }
             catch (Exception)
             {
@@ -170,7 +170,7 @@ namespace IP_CAM_TUNNING
                 return false;
             }
 
-            if ((num & 4278190080u) == 0 || (num & 0xFFu) == 0 || (num & 4278190080u) == 4278190080u)
+            if ((addressBits & 4278190080u) == 0 || (addressBits & 0xFFu) == 0 || (addressBits & 4278190080u) == 4278190080u)
             {
                 return false;
             }
@@ -208,14 +208,14 @@ namespace IP_CAM_TUNNING
 
         public static bool writeStringListToFile(string filename, List<string> list)
         {
-            UTF8Encoding uTF8Encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
+            UTF8Encoding utf8Encoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
             Console.WriteLine("path: {0}", filename);
             try
             {
                 FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write);
                 foreach (string item in list)
                 {
-                    byte[] bytes = uTF8Encoding.GetBytes(item + "\r\n");
+                    byte[] bytes = utf8Encoding.GetBytes(item + "\r\n");
                     fileStream.Write(bytes, 0, bytes.Length);
                 }
 
@@ -306,10 +306,10 @@ namespace IP_CAM_TUNNING
             IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, BROADCAST_PORT_NUMBER);
             try
             {
-                byte[] arg = udpClient.EndReceive(ar, ref remoteEP);
+                byte[] data = udpClient.EndReceive(ar, ref remoteEP);
                 if (!localIP.Equals(remoteEP.Address))
                 {
-                    receiveCallback(arg, remoteEP.Address.ToString(), remoteEP.Port);
+                    receiveCallback(data, remoteEP.Address.ToString(), remoteEP.Port);
                     Console.WriteLine("Receive from {0}", remoteEP);
                 }
             }
@@ -357,13 +357,13 @@ namespace IP_CAM_TUNNING
 
         private IPAddress GetLocalIPv4(NetworkInterfaceType networkInterfaceType)
         {
-            var enumerable = from i in NetworkInterface.GetAllNetworkInterfaces()
+            var interfaces = from i in NetworkInterface.GetAllNetworkInterfaces()
                              where i.NetworkInterfaceType == networkInterfaceType && i.OperationalStatus == OperationalStatus.Up
                              select i;
-            foreach (NetworkInterface item in enumerable)
+            foreach (NetworkInterface item in interfaces)
             {
-                IPInterfaceProperties iPProperties = item.GetIPProperties();
-                if (iPProperties.GatewayAddresses.FirstOrDefault() == null)
+                IPInterfaceProperties ipProperties = item.GetIPProperties();
+                if (ipProperties.GatewayAddresses.FirstOrDefault() == null)
                     continue;
                 foreach (UnicastIPAddressInformation unicastAddress in item.GetIPProperties().UnicastAddresses)
                 {
@@ -511,18 +511,18 @@ namespace IP_CAM_TUNNING
 
         private void OnRead(IAsyncResult result)
         {
-            int num = 0;
+            int bytesRead = 0;
             try
             {
-                num = stream.EndRead(result);
-                if (num == 0)
+                bytesRead = stream.EndRead(result);
+                if (bytesRead == 0)
                 {
                     Stop();
                     return;
                 }
 
-                byte[] data = new byte[num];
-                Array.Copy(buffer, data, num);
+                byte[] data = new byte[bytesRead];
+                Array.Copy(buffer, data, bytesRead);
                 if (receiveCallback != null)
                     receiveCallback(data);
                 if (tcperStarted)
@@ -670,13 +670,13 @@ namespace IP_CAM_TUNNING
 
             try
             {
-                string[] array = Regex.Split(stringBuilder.ToString(), "<br>");
-                foreach (string text in array)
+                string[] lines = Regex.Split(stringBuilder.ToString(), "<br>");
+                foreach (string text in lines)
                 {
                     if (text.Contains("="))
                     {
-                        string[] array2 = text.Split(new char[] { '=' }, 2);
-                        iniDictionary[array2[0]] = array2[1];
+                        string[] keyValue = text.Split(new char[] { '=' }, 2);
+                        iniDictionary[keyValue[0]] = keyValue[1];
                     }
                 }
 
@@ -701,13 +701,13 @@ namespace IP_CAM_TUNNING
 
             try
             {
-                string[] array = Regex.Split(stringBuilder.ToString(), "\r\n");
-                foreach (string text in array)
+                string[] lines = Regex.Split(stringBuilder.ToString(), "\r\n");
+                foreach (string text in lines)
                 {
                     if (text.Contains("="))
                     {
-                        string[] array2 = text.Split(new char[] { '=' }, 2);
-                        iniDictionary[array2[0]] = array2[1];
+                        string[] keyValue = text.Split(new char[] { '=' }, 2);
+                        iniDictionary[keyValue[0]] = keyValue[1];
                     }
                 }
 
