@@ -439,7 +439,7 @@ namespace IP_CAM_TUNNING
                 WaitHandle asyncWaitHandle = asyncResult.AsyncWaitHandle;
                 try
                 {
-                    if (!asyncResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2.0), exitContext: false))
+                    if (!asyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2.0), exitContext: false))
                     {
                         tcp.Close();
                         tcp = null;
@@ -662,8 +662,7 @@ namespace IP_CAM_TUNNING
         {
             string requestString = "http://" + ip + ":" + port + "/ini.htm";
             StringBuilder stringBuilder = new StringBuilder();
-            bool num = webRequest(requestString, stringBuilder, isAuth: true);
-            if (!num)
+            if (!webRequest(requestString, stringBuilder, isAuth: true))
             {
                 return false;
             }
@@ -693,8 +692,7 @@ namespace IP_CAM_TUNNING
         {
             string requestString = "http://" + ip + ":" + port + "/ini_nex.htm";
             StringBuilder stringBuilder = new StringBuilder();
-            bool num = webRequest(requestString, stringBuilder, isAuth: false);
-            if (!num)
+            if (!webRequest(requestString, stringBuilder, isAuth: false))
             {
                 return false;
             }
@@ -723,8 +721,7 @@ namespace IP_CAM_TUNNING
         public static bool getNetcamVersion(string ip, string port, string[] versions)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            bool num = getIniNex(ip, port, dictionary);
-            if (!num)
+            if (!getIniNex(ip, port, dictionary))
             {
                 return false;
             }
@@ -821,7 +818,6 @@ namespace IP_CAM_TUNNING
 
         private void pictureBox_Paint(object sender, PaintEventArgs e)
         {
-            Pen pen = new Pen(Color.White);
             if (refreshRetryCount > 0)
             {
                 string s = $"Can't load JPEG image, retry count {refreshRetryCount}";
@@ -829,8 +825,6 @@ namespace IP_CAM_TUNNING
                 using (Font font = new Font("Arial", 12f, FontStyle.Bold, GraphicsUnit.Point))
                     e.Graphics.DrawString(s, font, Brushes.White, layoutRectangle);
             }
-
-            pen.Dispose();
         }
 
         protected override void Dispose(bool disposing)
