@@ -261,6 +261,8 @@ namespace IP_CAM_TUNNING
             {
                 if (Global.isTCP)
                 {
+                    if (tcper != null)
+                        tcper.Stop();
                     tcper = new TCPer(camera["ip"], SETNET_PORT_NUMBER, tcper_Receive, null);
                     tcper.Start();
                     tcper.SendMessage(message);
